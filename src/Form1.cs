@@ -1070,7 +1070,7 @@ namespace IxviTro
                                     {
                                         buffer4[j] = this.BufDecript[j + 5];
                                     }
-                                    stream3.Write(buffer4, 0, (int)this.BufDecript[2]);
+                                    stream3.Write(buffer4, 0, (int)this.BufDecript[2] - 5);
                                 }
                             }
                             stream3.Close();
