@@ -781,6 +781,7 @@ namespace IxviTro
                     this.serialPort.Handshake = System.IO.Ports.Handshake.None;
                     this.serialPort.RtsEnable = true;
                     this.serialPort.DtrEnable = true;
+                    this.serialPort.DataReceived -= new SerialDataReceivedEventHandler(this.DataReceivedHandler);
                     this.serialPort.DataReceived += new SerialDataReceivedEventHandler(this.DataReceivedHandler);
                     try
                     {
@@ -949,14 +950,21 @@ namespace IxviTro
                         {
                             FileStream output = new FileStream(dialog.FileName, FileMode.Create);
                             BinaryWriter writer = new BinaryWriter(output);
+                            System.Diagnostics.Stopwatch stopwatch3 = new System.Diagnostics.Stopwatch();
                             for (int i = 0; i < this.totalmem; i += 0x40)
                             {
                                 this.progressBar.Value = (i * 0x3e8) / ((this.totalmem / 10) + 1);
                                 this.NovaTrama = 0;
                                 this.DemanaMem(i, 0x83);
-                                while (this.NovaTrama == 0)
+                                stopwatch3.Restart();
+                                while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
                                 {
                                     Application.DoEvents();
+                                }
+                                if (this.NovaTrama == 0)
+                                {
+                                    this.textMessages.AppendText("Error: The device does not answer!!!\r\n");
+                                    break;
                                 }
                                 for (int j = 0; j < 0x45; j++)
                                 {
@@ -966,7 +974,7 @@ namespace IxviTro
                             }
                             output.Close();
                             writer.Close();
-                            if (MessageBox.Show("Program copy finished", "IxviTro", MessageBoxButtons.OK, MessageBoxIcon.Asterisk) == DialogResult.OK)
+                            if (this.NovaTrama != 0 && MessageBox.Show("Program copy finished", "IxviTro", MessageBoxButtons.OK, MessageBoxIcon.Asterisk) == DialogResult.OK)
                             {
                                 this.Estat = 3;
                             }
@@ -992,12 +1000,13 @@ namespace IxviTro
                             this.BufTX[2] = 0;
                             this.BufTX[3] = 0;
                             this.Transmet(0x83, 4);
-                            while (this.NovaTrama == 0)
+                            System.Diagnostics.Stopwatch stopwatch3 = System.Diagnostics.Stopwatch.StartNew();
+                            while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
                             {
                                 Application.DoEvents();
                             }
                             this.textMessages.AppendText("Programming...\r\n");
-                            for (int i = 0; i < this.totalmem; i += 0x40)
+                            for (int i = 0; i < this.totalmem && this.NovaTrama != 0; i += 0x40)
                             {
                                 this.progressBar.Value = (i * 0x3e8) / ((this.totalmem / 10) + 1);
                                 this.NovaTrama = 0;
@@ -1008,13 +1017,20 @@ namespace IxviTro
                                     this.BufTX[j + 1] = datpc[j];
                                 }
                                 this.Transmet(0x83, 70);
-                                while (this.NovaTrama == 0)
+                                stopwatch3.Restart();
+                                while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
                                 {
                                     Application.DoEvents();
                                 }
                             }
                             input.Close();
                             reader.Close();
+                            if (this.NovaTrama == 0)
+                            {
+                                this.textMessages.AppendText("Error: The device does not answer!!!\r\n");
+                                this.Estat = 3;
+                                break;
+                            }
                             this.NovaTrama = 0;
                             this.BufTX[0] = 4;
                             this.BufTX[1] = 0;
@@ -1042,6 +1058,7 @@ namespace IxviTro
                         if (dialog.ShowDialog() == DialogResult.OK)
                         {
                             FileStream stream3 = new System.IO.FileStream(dialog.FileName, System.IO.FileMode.Create);
+                            System.Diagnostics.Stopwatch stopwatch3 = new System.Diagnostics.Stopwatch();
                             using (StreamWriter Writer = new System.IO.StreamWriter(stream3))
                             {
                                 for (num10 = 0x5dc0; num10 < 0x5fd0; num10++)
@@ -1062,9 +1079,15 @@ namespace IxviTro
                                         }
                                         this.DemanaMesura(num10, 0x83);
                                     }
-                                    while (this.NovaTrama == 0)
+                                    stopwatch3.Restart();
+                                    while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
                                     {
                                         Application.DoEvents();
+                                    }
+                                    if (this.NovaTrama == 0)
+                                    {
+                                        this.textMessages.AppendText("Error: The device does not answer!!!\r\n");
+                                        break;
                                     }
                                     for (int j = 0; (j < this.BufDecript[2]) && ((j + 5) < this.BufDecript.Length); j++)
                                     {
@@ -1074,7 +1097,7 @@ namespace IxviTro
                                 }
                             }
                             stream3.Close();
-                            if (MessageBox.Show("Finished downloading measures", "Velrara", MessageBoxButtons.OK, MessageBoxIcon.Asterisk) == DialogResult.OK)
+                            if (this.NovaTrama != 0 && MessageBox.Show("Finished downloading measures", "Velrara", MessageBoxButtons.OK, MessageBoxIcon.Asterisk) == DialogResult.OK)
                             {
                                 this.Estat = 3;
                             }
