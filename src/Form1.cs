@@ -178,13 +178,12 @@ namespace IxviTro
                     this.BufTemp[3] = 0;
                     this.BufTemp[4] = 0;
                     //复制前一个数组中的许多字节
-                    byte[] srcArray = new byte[this.BufTemp[2]];
-                    Array.Copy(this.BufTemp, srcArray, this.BufTemp[2]);
+                    byte[] frame = new byte[this.BufTemp[2]];
+                    Array.Copy(this.BufTemp, frame, this.BufTemp[2]);
                     //创建变量
                     var crc16 = new Crc16(Crc16Mode.CcittKermit);
-                    byte[] numArray2 = new byte[] { };
-                    numArray2 = crc16.ComputeChecksumBytes(srcArray);
-                    num4 = (numArray2[0] + (numArray2[1] * 0x100));
+                    byte[] checksum = crc16.ComputeChecksumBytes(frame);
+                    num4 = (checksum[0] + (checksum[1] * 0x100));
                     if (num4 == num5)
                     {
                         this.FoundDevice = 1;
@@ -267,12 +266,11 @@ namespace IxviTro
                     num5 += this.BufTemp[5];
                     this.BufTemp[4] = 0;
                     this.BufTemp[5] = 0;
-                    byte[] srcArray = new byte[this.BufTemp[2]];
-                    Array.Copy(this.BufTemp, srcArray, this.BufTemp[2]);
+                    byte[] frame = new byte[this.BufTemp[2]];
+                    Array.Copy(this.BufTemp, frame, this.BufTemp[2]);
                     var crc16 = new Crc16(Crc16Mode.CcittKermit);
-                    byte[] numArray2 = new byte[] { };
-                    numArray2 = crc16.ComputeChecksumBytes(srcArray);
-                    num4 = (numArray2[0] + (numArray2[1] * 0x100));
+                    byte[] checksum = crc16.ComputeChecksumBytes(frame);
+                    num4 = (checksum[0] + (checksum[1] * 0x100));
                     if (num4 == num5)
                     {
                         this.FoundDevice = 1;
@@ -646,11 +644,10 @@ namespace IxviTro
         {
             byte[] buffer = new byte[100];
             int index;
-            int num2;
-            int num3;
-            int num4;
-            int num5;
-            int num6;
+            int position;
+            int key;
+            int encrypted;
+            int sendLength;
             byte[] buffer2 = new byte[100];
             buffer[0] = 0x3e;
             buffer[1] = (byte)(desti & 0xff);
@@ -662,72 +659,69 @@ namespace IxviTro
             {
                 buffer[index] = this.BufTX[index - 6];
             }
-            byte num7;
-            byte[] srcArray = new byte[buffer[2]];
+            byte[] crcData = new byte[buffer[2]];
             for (index = 0; index < buffer[2]; index++)
             {
-                srcArray[index] = buffer[index];
+                crcData[index] = buffer[index];
             }
             var crc16 = new Crc16(Crc16Mode.CcittKermit);
-            byte[] numArray2 = new byte[] { };
-            numArray2 = crc16.ComputeChecksumBytes(srcArray);
-            buffer[4] = numArray2[1];
-            buffer[5] = numArray2[0];
-            num4 = buffer[4];
+            byte[] checksum = crc16.ComputeChecksumBytes(crcData);
+            buffer[4] = checksum[1];
+            buffer[5] = checksum[0];
+            key = buffer[4];
             for (index = 2; index < (lenght + 6); index++)
             {
-                num5 = index;
-                num5 *= 7;
+                encrypted = index;
+                encrypted *= 7;
                 if (index > 4)
                 {
-                    num5 += Clau[num4];
+                    encrypted += Clau[key];
                 }
-                num7 = Clau[buffer[index]];
-                num5 += num7;
-                buffer[index] = (byte)(num5 & 0xff);
+                encrypted += Clau[buffer[index]];
+                buffer[index] = (byte)(encrypted & 0xff);
             }
-            num3 = 1;
+            position = 1;
             index = 1;
             while (index < (lenght + 6))
             {
                 if (buffer[index] == 0x3e)
                 {
-                    buffer2[num3] = 0xfd;
-                    num3++;
-                    buffer2[num3] = 1;
-                    num3++;
+                    buffer2[position] = 0xfd;
+                    position++;
+                    buffer2[position] = 1;
+                    position++;
                 }
                 else if (buffer[index] == 0x3d)
                 {
-                    buffer2[num3] = 0xfd;
-                    num3++;
-                    buffer2[num3] = 2;
-                    num3++;
+                    buffer2[position] = 0xfd;
+                    position++;
+                    buffer2[position] = 2;
+                    position++;
                 }
                 else if (buffer[index] == 0xfd)
                 {
-                    buffer2[num3] = 0xfd;
-                    num3++;
-                    buffer2[num3] = 3;
-                    num3++;
+                    buffer2[position] = 0xfd;
+                    position++;
+                    buffer2[position] = 3;
+                    position++;
                 }
                 else
                 {
-                    buffer2[num3] = buffer[index];
-                    num3++;
+                    buffer2[position] = buffer[index];
+                    position++;
                 }
                 index++;
             }
-            num6 = num3 + 1;
+            sendLength = position + 1;
             index = 1;
-            while (index < num6)
+            while (index < sendLength)
             {
                 buffer[index] = buffer2[index];
                 index++;
             }
             try
             {
-                this.serialPort.Write(buffer, 0, num6);
+                this.serialPort.Write(buffer, 0, sendLength);
             }
             catch (Exception exception)
             {
