@@ -332,8 +332,8 @@ namespace IxviTro
         {
             byte[] buffer = new byte[0x35];
             int index = 0;
-            int num2 = 0;
-            int num3 = Punter * 2;
+            int checksum = 0;
+            int adres = Punter * 2;
             index = 0;
             while (index < buffer.Length)
             {
@@ -342,8 +342,8 @@ namespace IxviTro
             }
             buffer[0] = 0xc1;
             buffer[1] = (byte)Comanda;
-            buffer[2] = (byte)(num3 / 0x100);
-            buffer[3] = (byte)num3;
+            buffer[2] = (byte)(adres / 0x100);
+            buffer[3] = (byte)adres;
             index = 4;
             while (index < (buffer.Length - 1))
             {
@@ -358,11 +358,11 @@ namespace IxviTro
             index = 1;
             while (index < (buffer.Length - 1))
             {
-                num2 += buffer[index];
-                num2 %= 0x100;
+                checksum += buffer[index];
+                checksum %= 0x100;
                 index++;
             }
-            buffer[buffer.Length - 1] = (byte)num2;
+            buffer[buffer.Length - 1] = (byte)checksum;
             this.serialPort.Write(buffer, 0, buffer.Length);
         }
 
@@ -370,7 +370,7 @@ namespace IxviTro
         {
             byte[] buffer = new byte[0x45];
             int index = 0;
-            int num2 = 0;
+            int checksum = 0;
             for (index = 0; index < buffer.Length; index++)
             {
                 buffer[index] = 0;
@@ -388,10 +388,10 @@ namespace IxviTro
             }
             for (index = 1; index < (buffer.Length - 1); index++)
             {
-                num2 += buffer[index];
-                num2 %= 0x100;
+                checksum += buffer[index];
+                checksum %= 0x100;
             }
-            buffer[buffer.Length - 1] = (byte)num2;
+            buffer[buffer.Length - 1] = (byte)checksum;
             this.serialPort.Write(buffer, 0, buffer.Length);
         }
 
