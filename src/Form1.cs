@@ -838,7 +838,7 @@ namespace IxviTro
                 case 5:
                     System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
                     stopwatch.Start();
-                    int num3 = 0;
+                    int retries = 0;
                     this.textMessages.AppendText("Boot Mode \r\n");
                     this.PunterProg = 0;
                     this.EnviaBoot8(0, 0);
@@ -862,8 +862,8 @@ namespace IxviTro
                             this.EnviaBoot8(0, 0);
                             this.textMessages.AppendText("Reconnecting.DO NOT DISCONNECT!!!\r\n");
                             stopwatch.Restart();
-                            num3++;
-                            if (num3 > 5)
+                            retries++;
+                            if (retries > 5)
                             {
                                 this.Estat = 3;
                                 this.Ack = 1;
@@ -944,14 +944,14 @@ namespace IxviTro
                         {
                             FileStream output = new FileStream(dialog.FileName, FileMode.Create);
                             BinaryWriter writer = new BinaryWriter(output);
-                            System.Diagnostics.Stopwatch stopwatch3 = new System.Diagnostics.Stopwatch();
+                            System.Diagnostics.Stopwatch replyStopwatch = new System.Diagnostics.Stopwatch();
                             for (int i = 0; i < this.totalmem; i += 0x40)
                             {
                                 this.progressBar.Value = (i * 0x3e8) / ((this.totalmem / 10) + 1);
                                 this.NovaTrama = 0;
                                 this.DemanaMem(i, 0x83);
-                                stopwatch3.Restart();
-                                while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
+                                replyStopwatch.Restart();
+                                while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
                                 {
                                     Application.DoEvents();
                                 }
@@ -994,8 +994,8 @@ namespace IxviTro
                             this.BufTX[2] = 0;
                             this.BufTX[3] = 0;
                             this.Transmet(0x83, 4);
-                            System.Diagnostics.Stopwatch stopwatch3 = System.Diagnostics.Stopwatch.StartNew();
-                            while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
+                            System.Diagnostics.Stopwatch replyStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                            while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
                             {
                                 Application.DoEvents();
                             }
@@ -1011,8 +1011,8 @@ namespace IxviTro
                                     this.BufTX[j + 1] = datpc[j];
                                 }
                                 this.Transmet(0x83, 70);
-                                stopwatch3.Restart();
-                                while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
+                                replyStopwatch.Restart();
+                                while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
                                 {
                                     Application.DoEvents();
                                 }
@@ -1041,9 +1041,9 @@ namespace IxviTro
                     }
                 case 0x17:
                     {
-                        byte[] buffer4 = new byte[0x100];
-                        int num10;
-                        int num11 = 0;
+                        byte[] record = new byte[0x100];
+                        int numSet;
+                        int started = 0;
                         SaveFileDialog dialog = new SaveFileDialog();
                         dialog.Title = "Save Measures As...";
                         dialog.Filter = "CSV File (*.csv)|*.csv";
@@ -1051,30 +1051,30 @@ namespace IxviTro
                         dialog.InitialDirectory = str;
                         if (dialog.ShowDialog() == DialogResult.OK)
                         {
-                            FileStream stream3 = new System.IO.FileStream(dialog.FileName, System.IO.FileMode.Create);
-                            System.Diagnostics.Stopwatch stopwatch3 = new System.Diagnostics.Stopwatch();
-                            using (StreamWriter Writer = new System.IO.StreamWriter(stream3))
+                            FileStream stream = new System.IO.FileStream(dialog.FileName, System.IO.FileMode.Create);
+                            System.Diagnostics.Stopwatch replyStopwatch = new System.Diagnostics.Stopwatch();
+                            using (StreamWriter Writer = new System.IO.StreamWriter(stream))
                             {
-                                for (num10 = 0x5dc0; num10 < 0x5fd0; num10++)
+                                for (numSet = 0x5dc0; numSet < 0x5fd0; numSet++)
                                 {
-                                    this.progressBar.Value = (num10 * 0x3e8) / 0x995;
+                                    this.progressBar.Value = (numSet * 0x3e8) / 0x995;
                                     this.NovaTrama = 0;
-                                    if (num11 == 0)
+                                    if (started == 0)
                                     {
                                         this.DemanaMesura(0, 0x83);
-                                        num11 = 1;
+                                        started = 1;
                                     }
                                     else
                                     {
                                         for (int i = 0; i < 0x100; i++)
                                         {
                                             this.BufDecript[i] = 0;
-                                            buffer4[i] = 0;
+                                            record[i] = 0;
                                         }
-                                        this.DemanaMesura(num10, 0x83);
+                                        this.DemanaMesura(numSet, 0x83);
                                     }
-                                    stopwatch3.Restart();
-                                    while (this.NovaTrama == 0 && stopwatch3.ElapsedMilliseconds < 0x2710)
+                                    replyStopwatch.Restart();
+                                    while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
                                     {
                                         Application.DoEvents();
                                     }
@@ -1085,12 +1085,12 @@ namespace IxviTro
                                     }
                                     for (int j = 0; (j < this.BufDecript[2]) && ((j + 5) < this.BufDecript.Length); j++)
                                     {
-                                        buffer4[j] = this.BufDecript[j + 5];
+                                        record[j] = this.BufDecript[j + 5];
                                     }
-                                    stream3.Write(buffer4, 0, (int)this.BufDecript[2] - 5);
+                                    stream.Write(record, 0, (int)this.BufDecript[2] - 5);
                                 }
                             }
-                            stream3.Close();
+                            stream.Close();
                             if (this.NovaTrama != 0 && MessageBox.Show("Finished downloading measures", "Velrara", MessageBoxButtons.OK, MessageBoxIcon.Asterisk) == DialogResult.OK)
                             {
                                 this.Estat = 3;
