@@ -405,8 +405,7 @@ namespace IxviTro
             this.tabControl.SelectedIndex = 0;
             for (int i = 0; i < 0x100; i++)
             {
-                int index = Clau[i];
-                this.ReverseClau[index] = (byte)i;
+                this.ReverseClau[Clau[i]] = (byte)i;
             }
             this.timer1.Interval = 500;
             this.timer1.Enabled = true;
@@ -725,7 +724,7 @@ namespace IxviTro
             }
             catch (Exception exception)
             {
-                this.textMessages.AppendText("Error: Can't Open " + this.selectedCOM.Text + exception?.ToString() + " serial port!!!\r\n");
+                this.textMessages.AppendText("Error: Can't Open " + this.selectedCOM.Text + exception + " serial port!!!\r\n");
             }
         }
 
@@ -889,7 +888,7 @@ namespace IxviTro
                     {
                         this.Ack = 0;
                         this.EnviaBoot8(1, this.PunterProg);
-                        this.progressBar.Value = (this.PunterProg * 0x2710) / (this.MaxRom + 1);
+                        this.progressBar.Value = (this.PunterProg * this.progressBar.Maximum) / (this.MaxRom + 1);
                         stopwatch2.Restart();
                         while (this.Ack == 0)
                         {
@@ -920,7 +919,7 @@ namespace IxviTro
                     this.EnviaBoot16(3, 0);//termina
                     this.Estat = 10;
                     this.timer1.Interval = 0x3e8;
-                    this.progressBar.Value = 0x2710;
+                    this.progressBar.Value = this.progressBar.Maximum;
                     break;
                 case 10:
                     this.serialPort.Close();
@@ -1087,7 +1086,7 @@ namespace IxviTro
                                     {
                                         record[j] = this.BufDecript[j + 5];
                                     }
-                                    stream.Write(record, 0, (int)this.BufDecript[2] - 5);
+                                    stream.Write(record, 0, this.BufDecript[2] - 5);
                                 }
                             }
                             stream.Close();
