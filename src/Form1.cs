@@ -943,17 +943,12 @@ namespace IxviTro
                         {
                             FileStream output = new FileStream(dialog.FileName, FileMode.Create);
                             BinaryWriter writer = new BinaryWriter(output);
-                            System.Diagnostics.Stopwatch replyStopwatch = new System.Diagnostics.Stopwatch();
                             for (int i = 0; i < this.totalmem; i += 0x40)
                             {
                                 this.progressBar.Value = (i * 0x3e8) / ((this.totalmem / 10) + 1);
                                 this.NovaTrama = 0;
                                 this.DemanaMem(i, 0x83);
-                                replyStopwatch.Restart();
-                                while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
-                                {
-                                    Application.DoEvents();
-                                }
+                                this.WaitForAnswer();
                                 if (this.NovaTrama == 0)
                                 {
                                     this.textMessages.AppendText("Error: The device does not answer!!!\r\n");
@@ -993,11 +988,7 @@ namespace IxviTro
                             this.BufTX[2] = 0;
                             this.BufTX[3] = 0;
                             this.Transmet(0x83, 4);
-                            System.Diagnostics.Stopwatch replyStopwatch = System.Diagnostics.Stopwatch.StartNew();
-                            while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
-                            {
-                                Application.DoEvents();
-                            }
+                            this.WaitForAnswer();
                             this.textMessages.AppendText("Programming...\r\n");
                             for (int i = 0; i < this.totalmem && this.NovaTrama != 0; i += 0x40)
                             {
@@ -1010,11 +1001,7 @@ namespace IxviTro
                                     this.BufTX[j + 1] = datpc[j];
                                 }
                                 this.Transmet(0x83, 70);
-                                replyStopwatch.Restart();
-                                while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
-                                {
-                                    Application.DoEvents();
-                                }
+                                this.WaitForAnswer();
                             }
                             input.Close();
                             reader.Close();
@@ -1051,7 +1038,6 @@ namespace IxviTro
                         if (dialog.ShowDialog() == DialogResult.OK)
                         {
                             FileStream stream = new System.IO.FileStream(dialog.FileName, System.IO.FileMode.Create);
-                            System.Diagnostics.Stopwatch replyStopwatch = new System.Diagnostics.Stopwatch();
                             using (StreamWriter Writer = new System.IO.StreamWriter(stream))
                             {
                                 for (numSet = 0x5dc0; numSet < 0x5fd0; numSet++)
@@ -1072,11 +1058,7 @@ namespace IxviTro
                                         }
                                         this.DemanaMesura(numSet, 0x83);
                                     }
-                                    replyStopwatch.Restart();
-                                    while (this.NovaTrama == 0 && replyStopwatch.ElapsedMilliseconds < 0x2710)
-                                    {
-                                        Application.DoEvents();
-                                    }
+                                    this.WaitForAnswer();
                                     if (this.NovaTrama == 0)
                                     {
                                         this.textMessages.AppendText("Error: The device does not answer!!!\r\n");
@@ -1102,6 +1084,15 @@ namespace IxviTro
                     break;
             }
             this.timer1.Start();
+        }
+
+        private void WaitForAnswer()
+        {
+            System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            while (this.NovaTrama == 0 && stopwatch.ElapsedMilliseconds < 0x2710)
+            {
+                Application.DoEvents();
+            }
         }
     }
 }
